@@ -260,7 +260,7 @@ public class FutureStage : MonoBehaviour
             // The reveal starts on the first line after the last photo line, so the last photo
             // gets its full line first. With the default three photos and revealAfterLine = -1,
             // lastPhotoLine is 2 and the reveal starts when line 3 begins.
-            if (revealStart < 0f && sawLast && l != lastPhotoLine) revealStart = StartReveal();
+            if (revealStart < 0f && sawLast && l > lastPhotoLine) revealStart = StartReveal();
             yield return null;
         }
         ShowStoryPhoto(-1);

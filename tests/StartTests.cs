@@ -1,0 +1,28 @@
+using UnityEngine;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void OpeningLinesOnBlackThenTheDeskAppearsUnderTheHead()
+    {
+        Scene.New();
+        var desk = Scene.World("Desk", new Vector3(2f, 0f, 5f));
+        var wm = Scene.Manager(w => w.openingText = new[] { "First line", " ", "Second line" }, desk);
+
+        Scene.Until(() => Scene.Caption == "First line", 3f);
+        Assert.Equal(1f, Scene.CoverAlpha);
+        Assert.Equal(Color.black, Scene.Cover.color);
+        Scene.Until(() => Scene.Caption == "Second line", 5f);
+        Assert.False(desk.root.activeSelf);
+
+        Scene.Until(() => !wm.IsTransitioning, 10f);
+        Assert.True(desk.root.activeInHierarchy);
+        Assert.Equal(0, wm.CurrentIndex);
+        var head = Scene.Head.transform.position;
+        Assert.Equal(2f, head.x, 3);
+        Assert.Equal(5f, head.z, 3);
+        Assert.Equal(1.6f, head.y, 3);
+        Assert.Equal(0f, Scene.CoverAlpha);
+    }
+}
