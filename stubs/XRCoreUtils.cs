@@ -9,11 +9,7 @@ namespace Unity.XR.CoreUtils
         Camera head;
 
         // 리그 아래의 머리 카메라
-        public Camera Camera
-        {
-            get { if (!head) head = GetComponentInChildren<Camera>(true); return head; }
-            set => head = value;
-        }
+        public Camera Camera => head ? head : head = GetComponentInChildren<Camera>(true);
 
         // 카메라를 축으로 리그를 돌려 카메라가 destinationForward를 보게 한다
         public bool MatchOriginUpCameraForward(Vector3 destinationUp, Vector3 destinationForward)

@@ -27,12 +27,8 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
         public SelectEnterEvent selectEntered = new SelectEnterEvent();
         public bool isSelected { get; private set; }
 
-        // 비어 있으면 장면의 것을 쓴다
-        public XRInteractionManager interactionManager
-        {
-            get { if (!manager) manager = FindAnyObjectByType<XRInteractionManager>(); return manager; }
-            set => manager = value;
-        }
+        // 장면의 것을 쓴다
+        public XRInteractionManager interactionManager => manager ? manager : manager = FindAnyObjectByType<XRInteractionManager>();
 
         /// <summary>호스트: 손이 잡는다</summary>
         public void Grab()

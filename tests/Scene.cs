@@ -27,6 +27,7 @@ static class Scene
         var rig = new GameObject("XR Origin");
         rig.AddComponent<XROrigin>();
         Head = Child(rig.transform, "Main Camera", new Vector3(0f, 1.6f), typeof(Camera)).GetComponent<Camera>();
+        Head.nearClipPlane = 0.01f;
         Tip = Child(rig.transform, "RightTip", new Vector3(0f, 0.5f, -3f), typeof(XRPokeInteractor)).transform;
         new GameObject("Interaction Manager").AddComponent<XRInteractionManager>();
         Fader = fader ? new GameObject("Fader").AddComponent<ScreenFader>() : null;
@@ -39,6 +40,21 @@ static class Scene
         go.transform.localPosition = local;
         foreach (var c in components) go.AddComponent(c);
         return go;
+    }
+
+    /// <summary>Back, Frame, Photo 쿼드를 가진 폴라로이드. 꺼 둔 채로 돌려준다 (값을 넣은 뒤 켠다)</summary>
+    public static GameObject Polaroid(Transform parent, string name, Vector3 position, params Type[] components)
+    {
+        var p = Child(parent, name, position);
+        p.SetActive(false);
+        foreach (var part in new[] { "Back", "Frame", "Photo" })
+        {
+            var q = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            q.name = part;
+            q.transform.SetParent(p.transform, false);
+        }
+        foreach (var c in components) p.AddComponent(c);
+        return p;
     }
 
     /// <summary>꺼 둔 루트와 스폰 지점을 가진 세계</summary>

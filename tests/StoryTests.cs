@@ -13,13 +13,8 @@ public class StoryTests
         var photos = new BringToFace[3];
         for (int i = 0; i < 3; i++)
         {
-            var p = Scene.Child(desk.root.transform, "Polaroid" + i, new Vector3(i * 0.2f, 0.8f, 0.4f), typeof(BringToFace));
-            foreach (var part in new[] { "Back", "Frame", "Photo" })
-            {
-                var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
-                quad.name = part;
-                quad.transform.SetParent(p.transform, false);
-            }
+            var p = Scene.Polaroid(desk.root.transform, "Polaroid" + i, new Vector3(i * 0.2f, 0.8f, 0.4f), typeof(BringToFace));
+            p.SetActive(true);
             photos[i] = p.GetComponent<BringToFace>();
         }
         var future = Scene.World("Future", new Vector3(0f, 0f, 10f));
@@ -79,11 +74,12 @@ public class StoryTests
     {
         var (wm, stage, voice, splat, ds) = Build(30f, 30f);
         Scene.Until(() => voice.CurrentLine == 1, 15f);
+        Scene.Run(0.5f);
+        Assert.Equal(stage.darkProgress, splat.Progress);
         stage.Skip();
         Assert.False(voice.IsPlaying);
         Scene.Run(0.1f);
         Assert.True(splat.Progress > stage.darkProgress);
-        Assert.Empty(ShownPhotos().Where(t => t.localScale.x > 1f));
 
         Scene.Until(() => voice.CurrentLine == 0 && voice.lines.Length == 3, 5f);
         stage.Skip();

@@ -101,7 +101,7 @@ public class ShakeToDevelop : MonoBehaviour
         // Max(1, …) keeps a zero or negative shakesToDevelop from dividing by zero; in that case a
         // single shake is enough for full progress.
         float target = Mathf.Clamp01((float)shakes / Mathf.Max(1, shakesToDevelop));
-        if (!Mathf.Approximately(Progress, target))
+        if (Progress != target)
         {
             // The shown progress trails the shake count at displaySpeed per second, so development
             // keeps moving after the shaking stops.
