@@ -508,7 +508,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
 
         public Vector3 position
         {
@@ -546,7 +546,6 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
-            if (p is not null && p.IsChildOf(this)) return;
             bool was = gameObject.activeInHierarchy;
             Vector3 wp = position, ws = lossyScale;
             Quaternion wr = rotation;
