@@ -86,8 +86,9 @@ public class FutureStageTests
         var portals = new List<int>();
         float whiteAt = -1f;
         var spots = new[] { new Vector3(-3f, 1.5f, 12f), new Vector3(3f, 1.5f, 12f) };
-        stage.Begin(null, voice, new[] { new Narration.Line { text = "Choose.", seconds = 0.5f } }, spots,
-                    new Vector3(0f, 0f, 10f), 4.2f, portals.Add, () => whiteAt = Time.time);
+        void Begin() => stage.Begin(null, voice, new[] { new Narration.Line { text = "Choose.", seconds = 0.5f } }, spots,
+                                    new Vector3(0f, 0f, 10f), 4.2f, portals.Add, () => whiteAt = Time.time);
+        Begin();
         var portal1 = Object.FindObjectsByType<Orb>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
                             .Single(o => (o.transform.position - spots[1]).magnitude < 0.1f);
         Touch(portal1);
@@ -102,5 +103,12 @@ public class FutureStageTests
         Assert.Equal(1, wm.CurrentIndex);
         Assert.False(wm.IsTransitioning);
         Assert.Equal(1f, Scene.CoverAlpha);
+
+        // 다시 Begin하면 같은 가운데 구체를 만져 또 넘어간다
+        whiteAt = -1f;
+        Begin();
+        Scene.Until(() => stage.Armed, 5f);
+        Touch(stage.CenterOrb);
+        Scene.Until(() => whiteAt > 0f, 2f);
     }
 }

@@ -204,6 +204,13 @@ public class PresentationTests
         Scene.Run(0.4f);
         Assert.Equal(1f, image.fillAmount);
         Assert.Equal(1, done);
+
+        // 다시 켜면 다시 날아오고, 본문은 도착한 뒤에야 다시 그려진다
+        go.SetActive(false);
+        go.SetActive(true);
+        Assert.False(fill.enabled);
+        Scene.Run(0.55f);
+        Assert.True(fill.enabled);
     }
 
     [Fact]

@@ -66,6 +66,13 @@ public class ProjectionWallTests
         Assert.False(Part(wall, "WallMesh").enabled);
         Assert.False(wall.IsOn);
         Assert.Equal(2f * wall.hallLight, room.intensity, 4);
+
+        // 다 숨긴 뒤 다시 비추면 처음의 벽에서 시작한다
+        wall.HideAll();
+        Assert.Equal((0f, 0f, wall.arcDegrees), (wallMat.GetFloat("_Reveal"), wallMat.GetFloat("_Hall"), wallMat.GetFloat("_ArcDeg")));
+        Assert.Equal(Vector3.one, wall.transform.Find("WallMesh").localScale);
+        Play(wall, wall.Project(new Vector3(0f, 2f, -1f), 1f), 3.2f);
+        Assert.True(wall.transform.Find("WallGlow").GetComponent<Light>().enabled);
     }
 
     [Fact]
@@ -88,6 +95,12 @@ public class ProjectionWallTests
         for (int i = 0; i < 5; i++)
             Assert.Equal(wall.layerDistances[i] / wall.radius, wall.transform.Find("CityLayer_" + i).localScale.x, 3);
         Assert.Equal(360f, Part(wall, "CityLayer_0").sharedMaterial.GetFloat("_ArcDeg"));
+
+        // 홀을 거쳐 다 숨기면 구체와 하늘의 원호가 처음으로 돌아간다
+        Play(wall, wall.OpenHall(1f), 1.1f);
+        wall.HideAll();
+        Assert.Equal(1f, Part(wall, "WallMesh").sharedMaterial.GetFloat("_SphereAlpha"));
+        Assert.Equal(wall.arcDegrees, Part(wall, "CityLayer_0").sharedMaterial.GetFloat("_ArcDeg"));
     }
 
     [Fact]

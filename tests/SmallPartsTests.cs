@@ -46,6 +46,10 @@ public class SmallPartsTests
         Scene.Tip.position = cube.transform.position;
         Scene.Run(0.1f);
         Assert.Equal(3, touched);
+        // 빛나는 중에 꺼져도 빛은 원래 세기로 돌아간다
+        Assert.True(glow.intensity > 0.5f);
+        cube.SetActive(false);
+        Assert.Equal(0.5f, glow.intensity);
     }
 
     [Fact]

@@ -168,6 +168,8 @@ public class BringToFace : MonoBehaviour
                 break;
             case AfterFire.Hide:
                 Release();
+                // 사진은 물건과 함께 숨으니, 다시 켜질 때 보이도록 지금 되돌려 둔다
+                if (willLift && photoRenderer) photoRenderer.enabled = true;
                 // Once disabled, Update stops; OnEnable later decides again whether the object
                 // re-arms.
                 gameObject.SetActive(false);

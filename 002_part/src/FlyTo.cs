@@ -27,8 +27,8 @@ public class FlyTo : MonoBehaviour
         // 원래 크기를 저장해 두고, 도착 전까지 켤 컴포넌트들을 꺼 둔다.
         baseScale = transform.localScale;
         scaleSaved = true;
-        // Parts are switched off here and only switched on at arrival, but they are never switched
-        // off again on later flights.
+        // Parts are switched off here and on each later flight (OnEnable), and only switched on at
+        // arrival.
         SetEnabled(false);
     }
 
@@ -42,6 +42,7 @@ public class FlyTo : MonoBehaviour
             scaleSaved = true;
         }
         StopAllCoroutines();
+        SetEnabled(false);
         StartCoroutine(Fly());
     }
 

@@ -651,7 +651,7 @@ public class FutureStage : MonoBehaviour
             foreach (var t in placedSpheres)
             {
                 if (!t) continue;
-                var s = t.GetComponent<Orb>();
+                var s = t.GetComponentInChildren<Orb>();
                 if (!s)
                 {
                     var go = t.gameObject;
@@ -681,7 +681,7 @@ public class FutureStage : MonoBehaviour
         int k = 0;
         portalOf.Clear();
         // 가운데 구체 — 넘겨받은 구체를 그대로 쓴다 / 없거나 꺼져 있으면 새로 만든다
-        if (center && center != deskCenter) center.Touched -= OnOrbTouched;
+        if (center && center != deskCenter && !orbs.Contains(center)) center.Touched -= OnOrbTouched;
         if (deskCenter && deskCenter.gameObject.activeInHierarchy)
         {
             center = deskCenter;

@@ -47,6 +47,12 @@ public class HandTouch : MonoBehaviour
         if (glow) glowBase = glow.intensity;
     }
 
+    // 빛나는 중에 꺼지면 코루틴이 멈추므로 빛을 여기서 되돌린다
+    void OnDisable()
+    {
+        if (glow) glow.intensity = glowBase;
+    }
+
     void Update()
     {
         // With onlyOnce, checking stops after the first touch until ResetTouch clears WasTouched.

@@ -485,9 +485,14 @@ public class ProjectionWall : MonoBehaviour
         if (ceilRenderer) ceilRenderer.enabled = false;
         SetBeam(0f);
         SetWallAlpha(1f);
-        reveal = 0f;
+        // 홀과 크기, 원호, 구체도 처음(Build) 값으로 되돌린다
+        hall = 0f; curRadius = radius; curHeight = height;
+        ApplySize();
+        if (wallMat) { wallMat.SetFloat(HallId, 0f); wallMat.SetFloat(ArcId, arcDegrees); }
+        SetSphere(1f);
+        SetReveal(0f);
         // Eye 0 with scale 1 puts each layer back exactly on the wall.
-        foreach (var l in layers) { l.rend.enabled = false; SetLayerScale(l, 1f, 0f); if (l.mat) l.mat.SetFloat("_Alpha", 1f); }
+        foreach (var l in layers) { l.rend.enabled = false; SetLayerScale(l, 1f, 0f); if (l.mat) { l.mat.SetFloat("_Alpha", 1f); l.mat.SetFloat("_ArcDeg", arcDegrees); } }
         IsImmersed = false;
         UpdateLight();
         // Restores the room light only if it was ever recorded; the -1 default means it was never
@@ -897,6 +902,7 @@ public class ProjectionWall : MonoBehaviour
 
         var mesh = new Mesh { name = "ProjectorBeam", vertices = verts, uv = uvs, normals = normals, triangles = tris };
         mesh.RecalculateBounds();
+        if (beamFilter.sharedMesh) Destroy(beamFilter.sharedMesh);   // 지난 빛줄기 메시는 버린다
         beamFilter.sharedMesh = mesh;
     }
 
