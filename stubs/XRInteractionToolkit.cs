@@ -1,6 +1,6 @@
 // XR Interaction Toolkit 패키지의 대역: UnityEngine.XR.Interaction.Toolkit (+ .Interactables, .Interactors).
 // 손이 없으니 잡기·놓기는 호스트가 Grab과 Release로 한다.
-// 001_UnityEngineXRInteractionToolkit/src의 파일 하나는 제자리에서 함께 빌드된다.
+// UnityEngine.XR.Interaction.Toolkit/의 파일 하나는 제자리에서 함께 빌드된다.
 using UnityEngine.Events;
 using UnityEngine.XR.Interaction.Toolkit.Interactables;
 
