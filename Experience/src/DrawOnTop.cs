@@ -33,7 +33,7 @@ public static class DrawOnTop
         if (!tmpOverlay)
         {
             // A material in Resources takes priority, and a lookup by shader name is the fallback.
-            var lit = Resources.Load<Material>("TMP_Overlay"); if (lit) tmpOverlay = lit.shader;
+            var mat = Resources.Load<Material>("TMP_Overlay"); if (mat) tmpOverlay = mat.shader;
             else tmpOverlay = Shader.Find("TextMeshPro/Distance Field Overlay");
         }
         if (!tmpMobileOverlay)

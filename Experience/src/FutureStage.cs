@@ -176,7 +176,7 @@ public class FutureStage : MonoBehaviour
             if (narration && narration.IsPlaying) { narration.Stop(); return; }
             // A second skip starts the reveal, and a third skip ends the scene. The first skip
             // only stops the current narration.
-            if (!storyPhase2) { forceReveal = true; return; }
+            if (!revealStarted) { forceReveal = true; return; }
             forceEnd = true;
             return;
         }
@@ -203,7 +203,7 @@ public class FutureStage : MonoBehaviour
     }
 
     // ------------------------------------------------------------------ 모드 Story (어둠 → 서서히 나타나기)
-    bool storyPhase2, forceReveal, forceEnd, ended;
+    bool revealStarted, forceReveal, forceEnd, ended;
     SplatReveal[] reveals;
     GameObject[] storyPhotos;       // 폴라로이드 모양 사본 (비활성, 이야기 줄에 맞춰 ShowStoryPhoto가 켠다)
     GameObject shownPhoto;
@@ -212,7 +212,7 @@ public class FutureStage : MonoBehaviour
     {
         wm = WorldManager.Instance ? WorldManager.Instance : FindAnyObjectByType<WorldManager>();
         FindWorld();
-        storyPhase2 = forceReveal = forceEnd = ended = false;
+        revealStarted = forceReveal = forceEnd = ended = false;
         reveals = GetComponentsInChildren<SplatReveal>(true);
         foreach (var rv in reveals)
         {
@@ -291,7 +291,7 @@ public class FutureStage : MonoBehaviour
     // 모이기 시작. 이야기는 계속 읽히는 동안 공간이 모인다.
     float StartReveal()
     {
-        storyPhase2 = true;
+        revealStarted = true;
         var head = Camera.main ? Camera.main.transform : transform;
         Chime.Play(Chime.Swell(revealSeconds + 2f), head.position, 0.8f);
         if (reveals != null)
@@ -453,9 +453,9 @@ public class FutureStage : MonoBehaviour
     {
         var list = new List<Narration.Line>();
         if (!string.IsNullOrWhiteSpace(text))
-            foreach (var ditm in text.Split('|'))
-                if (!string.IsNullOrWhiteSpace(ditm))
-                    list.Add(new Narration.Line { text = ditm.Trim() });
+            foreach (var segment in text.Split('|'))
+                if (!string.IsNullOrWhiteSpace(segment))
+                    list.Add(new Narration.Line { text = segment.Trim() });
         // Blank segments are dropped, so "a||b" gives two lines, and an empty text gives an empty
         // array.
         return list.ToArray();
