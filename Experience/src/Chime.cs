@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 에셋 파일 없이 코드로 만드는 짧은 종소리·혼 소리 (18번).
+/// 에셋 파일 없이 코드로 만드는 짧은 종소리·혼 소리.
 ///
 /// - 음질: 배음은 기음보다 약하고 빨리 사라지게 둔다 — 종의 울림.
 /// - 5음 음계에서 랜덤으로 고른다 (서로 잘 어울려 아무 순서로 쳐도 된다).
@@ -47,7 +47,7 @@ public static class Chime
         return Make(key, s);
     }
 
-    // "이 공간으로 들어간다" 소리 (18번 3차 피드백) — 다섯 음이 부드럽게 퍼진다.
+    // "이 공간으로 들어간다" 소리 — 다섯 음이 부드럽게 퍼진다.
     public static AudioClip Swell(float seconds = 3f)
     {
         string key = "s" + Mathf.RoundToInt(seconds * 10);
@@ -74,7 +74,7 @@ public static class Chime
         return Make(key, s);
     }
 
-    // 할머니 혼이 부르는 저음 — 낮은 기음 + 옥타브 + 빨리 사라지는 높은 음 (18번: 종과 구분되는 톤)
+    // 할머니 혼이 부르는 저음 — 낮은 기음 + 옥타브 + 빨리 사라지는 높은 음 (종과 구분되는 톤)
     public static AudioClip Hum(float seconds = 2.5f)
     {
         string key = "h" + Mathf.RoundToInt(seconds * 10);

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Events;
 
 /// <summary>
-/// 물건을 여러 개 모았는지 센다 (18번 3차).
+/// 물건을 여러 개 모았는지 센다.
 /// Add가 불릴 때마다 하나씩 세고, 정해진 개수가 되면 잠시 뒤 오브젝트들을 켠다.
 /// </summary>
 public class CollectCounter : MonoBehaviour
