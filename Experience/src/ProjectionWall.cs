@@ -395,7 +395,7 @@ public class ProjectionWall : MonoBehaviour
                                / Mathf.Max(0.01f, radius);
                 SetLayerScale(layers[i], Mathf.Lerp(1f, target, k), eye);
             }
-            if (layers[0].mat) layers[0].mat.SetFloat("_ArcDeg", Mathf.Lerp(arcDegrees, 360f, k));
+            if (layers[0].mat) layers[0].mat.SetFloat(ArcId, Mathf.Lerp(arcDegrees, 360f, k));
             if (dimLight) dimLight.intensity = Mathf.Lerp(light0, dimBase, k);
             yield return null;
         }
@@ -427,10 +427,10 @@ public class ProjectionWall : MonoBehaviour
             {
                 SetLayerScale(layers[i], from[i] * Mathf.Lerp(1f, grow, e), eye);
                 if (layers[i].mat)
-                    layers[i].mat.SetFloat("_Alpha",
+                    layers[i].mat.SetFloat(AlphaId,
                         1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(fadeFrom, 1f, k)));
             }
-            if (layers.Count > 0 && layers[0].mat) layers[0].mat.SetFloat("_ArcDeg", Mathf.Lerp(skyArc0, 360f, e));
+            if (layers.Count > 0 && layers[0].mat) layers[0].mat.SetFloat(ArcId, Mathf.Lerp(skyArc0, 360f, e));
             yield return null;
         }
         // Renderers are only hidden here; scale and _Alpha stay as they are until HideAll resets
@@ -492,7 +492,7 @@ public class ProjectionWall : MonoBehaviour
         SetSphere(1f);
         SetReveal(0f);
         // Eye 0 with scale 1 puts each layer back exactly on the wall.
-        foreach (var l in layers) { l.rend.enabled = false; SetLayerScale(l, 1f, 0f); if (l.mat) { l.mat.SetFloat("_Alpha", 1f); l.mat.SetFloat("_ArcDeg", arcDegrees); } }
+        foreach (var l in layers) { l.rend.enabled = false; SetLayerScale(l, 1f, 0f); if (l.mat) { l.mat.SetFloat(AlphaId, 1f); l.mat.SetFloat(ArcId, arcDegrees); } }
         IsImmersed = false;
         UpdateLight();
         // Restores the room light only if it was ever recorded; the -1 default means it was never
@@ -633,7 +633,7 @@ public class ProjectionWall : MonoBehaviour
         for (int i = 0; i < 3; i++)
         {
             Texture t = portalImages != null && i < portalImages.Length ? portalImages[i] : null;
-            wallMat.SetTexture("_Portal" + i, t ? t : (Texture)Texture2D.grayTexture);
+            wallMat.SetTexture("_Portal" + i, t ? t : Texture2D.grayTexture);
         }
         wallMat.SetVector("_Portal", new Vector4(portalSpacing, portalSize.x, portalSize.y, portalBottom));
         wallMat.SetColor("_HallColor", hallColor);
@@ -753,9 +753,9 @@ public class ProjectionWall : MonoBehaviour
             rend.receiveShadows = false;
             var mat = new Material(sh);
             mat.SetTexture("_MainTex", tex);
-            mat.SetVector("_Size", new Vector4(Mathf.PI * 2 * radius, height, 0, 0));
+            mat.SetVector(SizeId, new Vector4(Mathf.PI * 2 * radius, height, 0, 0));
             mat.SetFloat("_TexArc", layerArc);
-            mat.SetFloat("_ArcDeg", arcDegrees);
+            mat.SetFloat(ArcId, arcDegrees);
             // Only layer 0, the sky, wraps around; Immerse and LayersAway also widen only layer
             // 0's arc to 360 degrees.
             mat.SetFloat("_Wrap", i == 0 ? 1f : 0f);   // 하늘만 360도로 돈다
